@@ -11,6 +11,8 @@ public class ServerVec2
 {
     public float x;
     public float y;
+
+    public static implicit operator Vector2(ServerVec2 v) => new Vector2(v.x, v.y);
 }
 
 [Serializable]
