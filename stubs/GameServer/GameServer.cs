@@ -22,8 +22,8 @@ public class GameServer : IDisposable
     // Each side's heading; its spawn point is 100 units back from the centre.
     private static readonly Vec[] Headings = { new(0, 1), new(0, -1), new(1, 0), new(-1, 0) };
 
-    // Anonymous objects keep their declared key order, so "type" comes first; no indenting means
-    // no spaces, which the client's prefix match needs.
+    // Anonymous objects keep their declared key order, so "type" comes first; unindented JSON has
+    // no spaces, as the client's prefix match needs.
     private static readonly JsonSerializerOptions Options = new JsonSerializerOptions
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -32,10 +32,11 @@ public class GameServer : IDisposable
 
     private readonly object gate = new object();
     private readonly Dictionary<string, Room> rooms = new Dictionary<string, Room>();
+    // Every open socket, so Dispose also ends those of kicked or refused clients that never answer the close.
+    private readonly HashSet<WebSocket> sockets = new HashSet<WebSocket>();
     private readonly HttpListener listener = new HttpListener();
     private readonly PeriodicTimer ticker = new PeriodicTimer(TimeSpan.FromMilliseconds(50));
-    private readonly double stepSeconds;
-    private readonly double overSeconds;
+    private readonly double stepSeconds, overSeconds;
     private int lastId;
 
     private record struct Vec(double X, double Y)
@@ -88,7 +89,14 @@ public class GameServer : IDisposable
     {
         listener.Prefixes.Add("http://localhost:" + Port + "/");
         listener.Start();
-        _ = Task.Run(AcceptLoop);
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext ctx = await listener.GetContextAsync();
+                _ = Task.Run(() => Serve(ctx));
+            }
+        });
         _ = Task.Run(GameLoop);
     }
 
@@ -98,27 +106,7 @@ public class GameServer : IDisposable
         listener.Close();
         lock (gate)
         {
-            foreach (Client c in rooms.Values.SelectMany(r => r.Members))
-            {
-                c.Socket.Abort();
-            }
-            rooms.Clear();
-        }
-    }
-
-    private async Task AcceptLoop()
-    {
-        try
-        {
-            while (true)
-            {
-                HttpListenerContext ctx = await listener.GetContextAsync();
-                _ = Task.Run(() => Serve(ctx));
-            }
-        }
-        catch (Exception)
-        {
-            // Dispose closed the listener
+            sockets.ToList().ForEach(s => s.Abort());
         }
     }
 
@@ -141,7 +129,7 @@ public class GameServer : IDisposable
         }
         if (route == "POST /api/rooms")
         {
-            reply = new { Code = CreateRoom(new StreamReader(ctx.Request.InputStream).ReadToEnd()) };
+            reply = new { Code = CreateRoom(ctx.Request.InputStream) };
         }
         else if (route == "GET /ws/" + code && room != null && ctx.Request.IsWebSocketRequest)
         {
@@ -157,16 +145,15 @@ public class GameServer : IDisposable
         ctx.Response.Close();
     }
 
-    private string CreateRoom(string request)
+    private string CreateRoom(Stream body)
     {
         var room = new Room();
         try
         {
-            using JsonDocument doc = JsonDocument.Parse(request);
-            JsonElement r = doc.RootElement;
-            room.MaxPlayers = r.GetProperty("maxPlayers").GetInt32();
-            room.Spectators = r.GetProperty("spectators").GetBoolean();
-            room.IsPrivate = r.GetProperty("isPrivate").GetBoolean();
+            using JsonDocument doc = JsonDocument.Parse(body);
+            room.MaxPlayers = doc.RootElement.GetProperty("maxPlayers").GetInt32();
+            room.Spectators = doc.RootElement.GetProperty("spectators").GetBoolean();
+            room.IsPrivate = doc.RootElement.GetProperty("isPrivate").GetBoolean();
         }
         catch (Exception)
         {
@@ -174,11 +161,10 @@ public class GameServer : IDisposable
         }
         lock (gate)
         {
-            do
+            while (room.Code == null || rooms.ContainsKey(room.Code))
             {
-                room.Code = string.Concat(Enumerable.Range(0, 4).Select(_ => (char)('A' + Random.Shared.Next(26))));
+                room.Code = string.Concat(Enumerable.Range(0, 4).Select(_ => (char)Random.Shared.Next('A', 'Z' + 1)));
             }
-            while (rooms.ContainsKey(room.Code));
             rooms[room.Code] = room;
         }
         return room.Code;
@@ -191,6 +177,7 @@ public class GameServer : IDisposable
         Task sending = SendLoop(c);
         lock (gate)
         {
+            sockets.Add(socket);
             Join(c, room);
         }
         var buffer = new byte[4096];
@@ -217,6 +204,7 @@ public class GameServer : IDisposable
         }
         lock (gate)
         {
+            sockets.Remove(socket);
             Remove(c);
         }
         await sending;
@@ -265,10 +253,7 @@ public class GameServer : IDisposable
         c.Room = room;
         if (!c.Spectator)
         {
-            while (players.Any(p => p.Slot == c.Slot))
-            {
-                c.Slot++;
-            }
+            c.Slot = Enumerable.Range(0, players.Count + 1).First(s => players.All(p => p.Slot != s));
             Spawn(c);
             room.MasterId = room.MasterId == "" ? c.Id : room.MasterId;
         }
@@ -292,10 +277,7 @@ public class GameServer : IDisposable
             rooms.Remove(room.Code);
             return;
         }
-        if (room.MasterId == c.Id)
-        {
-            room.MasterId = Players(room).FirstOrDefault()?.Id ?? "";
-        }
+        room.MasterId = room.MasterId == c.Id ? Players(room).FirstOrDefault()?.Id ?? "" : room.MasterId;
         CheckStart(room);
         Broadcast(room);
     }
@@ -319,11 +301,7 @@ public class GameServer : IDisposable
                 Send(c, new { Type = "pong", Timestamp = stamp });
                 return;
             }
-            if (c.Spectator)
-            {
-                return;
-            }
-            switch (action)
+            switch (c.Spectator ? "" : action)
             {
                 case "setName":
                     c.Name = m.GetProperty("name").GetString() ?? c.Name;
@@ -331,13 +309,8 @@ public class GameServer : IDisposable
                 case "reportPing":
                     c.Ping = m.GetProperty("ms").GetInt32();
                     break;
-                case "selectColour" when lobby:
-                    int color = m.GetProperty("color").GetInt32();
-                    if (Players(room).Any(p => p != c && p.Color == color))
-                    {
-                        return;
-                    }
-                    c.Color = color;
+                case "selectColour" when lobby && !Players(room).Any(p => p.Color == m.GetProperty("color").GetInt32()):
+                    c.Color = m.GetProperty("color").GetInt32();
                     break;
                 case "ready":
                     c.Ready = !c.Ready;
@@ -350,18 +323,12 @@ public class GameServer : IDisposable
                     room.MaxPlayers = m.GetProperty("maxPlayers").GetInt32();
                     room.Spectators = m.GetProperty("spectators").GetBoolean();
                     break;
-                case "kick" when master:
-                    string id = m.GetProperty("id").GetString();
-                    Client target = Players(room).FirstOrDefault(p => p != c && p.Id == id);
-                    if (target != null)
-                    {
-                        Send(target, new { Type = "kicked" });
-                        Remove(target);
-                    }
+                case "kick" when master && Players(room).Find(p => p != c && p.Id == m.GetProperty("id").GetString()) is Client target:
+                    Send(target, new { Type = "kicked" });
+                    Remove(target);
                     return;
                 case "turnLeft" or "turnRight" when room.State == Playing && c.Alive:
-                    JsonElement at = m.GetProperty("pos");
-                    Turn(c, action == "turnLeft", at.GetProperty("x").GetDouble(), at.GetProperty("y").GetDouble());
+                    Turn(c, action == "turnLeft", m.GetProperty("pos"));
                     break;
                 default:
                     return;
@@ -375,8 +342,9 @@ public class GameServer : IDisposable
     }
 
     // The reported point is trusted along the axis of travel only, and only near the server's.
-    private static void Turn(Client c, bool left, double x, double y)
+    private static void Turn(Client c, bool left, JsonElement at)
     {
+        double x = at.GetProperty("x").GetDouble(), y = at.GetProperty("y").GetDouble();
         if (c.Dir.X != 0 && Math.Abs(x - c.Pos.X) <= Reach)
         {
             c.Pos.X = x;
@@ -411,9 +379,9 @@ public class GameServer : IDisposable
         }
     }
 
+    // Steps use the real time elapsed, however late a tick comes.
     private async Task GameLoop()
     {
-        // Steps use the real time elapsed, however late a tick comes.
         var clock = Stopwatch.StartNew();
         double last = 0;
         while (await ticker.WaitForNextTickAsync())
@@ -421,10 +389,7 @@ public class GameServer : IDisposable
             double now = clock.Elapsed.TotalSeconds;
             lock (gate)
             {
-                foreach (Room room in rooms.Values)
-                {
-                    Step(room, now - last);
-                }
+                rooms.Values.ToList().ForEach(r => Step(r, now - last));
             }
             last = now;
         }
@@ -446,7 +411,7 @@ public class GameServer : IDisposable
             // A round begun alone runs until that bike dies.
             if (players.Count(p => p.Alive) <= (room.StartCount == 1 ? 0 : 1))
             {
-                Client winner = players.FirstOrDefault(p => p.Alive);
+                Client winner = players.Find(p => p.Alive);
                 room.State = GameOver;
                 room.Timer = 0;
                 room.Winner = winner?.Id ?? "";
@@ -499,8 +464,7 @@ public class GameServer : IDisposable
     {
         foreach (Client p in players)
         {
-            int count = p.Corners.Count - (p == self ? 2 : 0);
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < p.Corners.Count - (p == self ? 2 : 0); i++)
             {
                 yield return (p.Corners[i], i + 1 < p.Corners.Count ? p.Corners[i + 1] : p.Pos);
             }
@@ -513,11 +477,7 @@ public class GameServer : IDisposable
     {
         double x0 = Math.Max(Math.Min(from.X, to.X), Math.Min(a.X, b.X)), x1 = Math.Min(Math.Max(from.X, to.X), Math.Max(a.X, b.X));
         double y0 = Math.Max(Math.Min(from.Y, to.Y), Math.Min(a.Y, b.Y)), y1 = Math.Min(Math.Max(from.Y, to.Y), Math.Max(a.Y, b.Y));
-        if (x0 > x1 || y0 > y1)
-        {
-            return -1;
-        }
-        return Math.Abs(Math.Clamp(from.X, x0, x1) - from.X) + Math.Abs(Math.Clamp(from.Y, y0, y1) - from.Y);
+        return x0 > x1 || y0 > y1 ? -1 : Math.Abs(Math.Clamp(from.X, x0, x1) - from.X) + Math.Abs(Math.Clamp(from.Y, y0, y1) - from.Y);
     }
 
     private static List<Client> Players(Room room)
@@ -529,20 +489,12 @@ public class GameServer : IDisposable
     {
         byte[] update = JsonSerializer.SerializeToUtf8Bytes(new
         {
-            Type = "update",
-            GameState = room.State,
-            room.Mode,
-            room.MasterId,
-            room.MaxPlayers,
-            room.Spectators,
-            room.IsPrivate,
-            Countdown = room.Count,
-            Players = Players(room).Select(p => new
+            Type = "update", GameState = room.State, room.Mode, room.MasterId, room.MaxPlayers, room.Spectators,
+            room.IsPrivate, Countdown = room.Count, Players = Players(room).Select(p => new
             {
                 p.Id, p.Name, p.Slot, p.Color, p.Pos, p.Dir, p.Alive, IsReady = p.Ready, p.Speed, p.Ping, p.Corners,
             }),
-            room.Winner,
-            room.WinnerColor,
+            room.Winner, room.WinnerColor,
         }, Options);
         room.Members.ForEach(m => m.Outbox.Writer.TryWrite(update));
     }

@@ -81,6 +81,8 @@ namespace NativeWebSocket
                     while (!result.EndOfMessage);
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
+                        // Answers the server's close, which completes the closing handshake.
+                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                         return (WebSocketCloseCode)(int)(result.CloseStatus ?? WebSocketCloseStatus.NormalClosure);
                     }
                     received.Enqueue(message.ToArray());
