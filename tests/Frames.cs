@@ -15,15 +15,24 @@ public abstract class SceneTest : IDisposable
         for (int i = 0; i < count; i++) EngineLoop.Tick(dt);
     }
 
-    /// <summary>Ticks at about 60 frames a second in real time until the condition holds.</summary>
+    /// <summary>Ticks at about 60 frames a second, in real time, until the condition holds.</summary>
     protected static void Until(Func<bool> condition, float seconds = 10f)
     {
         Stopwatch clock = Stopwatch.StartNew();
+        double last = 0;
         while (!condition())
         {
             if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met in time");
             Thread.Sleep(15);
-            EngineLoop.Tick(1f / 60f);
+            double now = clock.Elapsed.TotalSeconds;
+            EngineLoop.Tick((float)(now - last));
+            last = now;
         }
+    }
+
+    protected static void Play(float seconds)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        Until(() => clock.Elapsed.TotalSeconds >= seconds, seconds + 1f);
     }
 }
