@@ -66,8 +66,6 @@ namespace UnityEngine
 
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
         public static Vector3 Project(Vector3 vector, Vector3 onNormal)
         {
             float sqr = Dot(onNormal, onNormal);

@@ -26,7 +26,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     /// <summary>Hands the request to HttpClient off the frame loop; the operation is done when it answers.</summary>
@@ -42,8 +41,6 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw uploadHandler;
         public DownloadHandlerBuffer downloadHandler;
         public Result result { get; private set; }
-        public long responseCode { get; private set; }
-        public string error { get; private set; }
 
         public UnityWebRequest(string url, string method)
         {
@@ -58,7 +55,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            UnityWebRequestAsyncOperation operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            UnityWebRequestAsyncOperation operation = new UnityWebRequestAsyncOperation();
             Task.Run(async () =>
             {
                 try
@@ -71,16 +68,13 @@ namespace UnityEngine.Networking
                             message.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value);
                     }
                     using HttpResponseMessage response = await client.SendAsync(message);
-                    responseCode = (long)response.StatusCode;
                     byte[] body = await response.Content.ReadAsByteArrayAsync();
                     if (downloadHandler != null) downloadHandler.data = body;
                     result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
-                    error = response.IsSuccessStatusCode ? null : "HTTP/1.1 " + responseCode;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     result = Result.ConnectionError;
-                    error = e.Message;
                 }
                 operation.isDone = true;
             });

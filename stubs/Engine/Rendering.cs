@@ -116,15 +116,8 @@ namespace UnityEngine
         Color32[] pixels;
 
         public TextureWrapMode wrapMode;
-        public int width { get; }
-        public int height { get; }
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            pixels = new Color32[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) => pixels = new Color32[width * height];
 
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
