@@ -131,6 +131,7 @@ public static class CrashBurst
             shardMaterial.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             shardMaterial.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             renderer.material = shardMaterial;
+            Object.Destroy(shardMaterial, 4f);
         }
         renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 

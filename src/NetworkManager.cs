@@ -243,6 +243,7 @@ public class NetworkManager : MonoBehaviour
         playerName = SanitizeName(name);
         roomCode = code;
         wasKicked = false;
+        lastReportedPing = -1;
 
         WebSocket old = websocket;
         websocket = null;
@@ -317,6 +318,7 @@ public class NetworkManager : MonoBehaviour
         }
         CurrentGameState = "LOBBY";
         ServerPlayers = null;
+        MasterId = null;
         OnGameStateUpdated?.Invoke();
     }
 

@@ -178,9 +178,10 @@ public class OpponentManager : MonoBehaviour
 
         float y = view.trailHeight * 0.5f;
 
-        // Corner positions are rewritten only when the count changes; only the tip is moved every
-        // frame.
-        if (view.cornerCount != serverPoints)
+        // Corner positions are rewritten only when the count or the last corner changes (a new
+        // round can bring a list of the same length); only the tip is moved every frame.
+        if (view.cornerCount != serverPoints
+            || view.trail.GetPosition(serverPoints - 1) != new Vector3(player.corners[serverPoints - 1].x, y, player.corners[serverPoints - 1].y))
         {
             view.cornerCount = serverPoints;
             view.trail.positionCount = serverPoints + 1;
@@ -227,6 +228,8 @@ public class OpponentManager : MonoBehaviour
             var view = opponents[id];
             Destroy(view.trail.gameObject);
             Destroy(view.bike);
+            Destroy(view.bikeMaterial);
+            Destroy(view.trailMaterial);
             opponents.Remove(id);
         }
     }

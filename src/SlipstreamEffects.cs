@@ -35,6 +35,7 @@ public class SlipstreamEffects : MonoBehaviour
 
     private ParticleSystem sparks;
     private Transform sparksTransform;
+    private Material sparkMat;
 
     void Start()
     {
@@ -165,7 +166,7 @@ public class SlipstreamEffects : MonoBehaviour
             return;
         }
 
-        Material sparkMat = new Material(unlit);
+        sparkMat = new Material(unlit);
         sparkMat.SetTexture("_BaseMap", BuildSoftSparkTexture());
         // HDR overshoot keeps the core white-hot.
         sparkMat.SetColor("_BaseColor", Color.white * 2f);
@@ -178,6 +179,14 @@ public class SlipstreamEffects : MonoBehaviour
         sparkMat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
         sparkMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
         pr.material = sparkMat;
+    }
+
+    // The runtime material and its texture are assets: destroying the bike does not free them.
+    void OnDestroy()
+    {
+        if (sparkMat == null) return;
+        Destroy(sparkMat.GetTexture("_BaseMap"));
+        Destroy(sparkMat);
     }
 
     private void ApplySparkSettings()
