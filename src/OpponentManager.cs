@@ -177,11 +177,11 @@ public class OpponentManager : MonoBehaviour
         }
 
         float y = view.trailHeight * 0.5f;
+        Vector3 lastCorner = new Vector3(player.corners[serverPoints - 1].x, y, player.corners[serverPoints - 1].y);
 
         // Corner positions are rewritten only when the count or the last corner changes (a new
         // round can bring a list of the same length); only the tip is moved every frame.
-        if (view.cornerCount != serverPoints
-            || view.trail.GetPosition(serverPoints - 1) != new Vector3(player.corners[serverPoints - 1].x, y, player.corners[serverPoints - 1].y))
+        if (view.cornerCount != serverPoints || view.trail.GetPosition(serverPoints - 1) != lastCorner)
         {
             view.cornerCount = serverPoints;
             view.trail.positionCount = serverPoints + 1;
@@ -191,7 +191,6 @@ public class OpponentManager : MonoBehaviour
             }
         }
 
-        Vector3 lastCorner = new Vector3(player.corners[serverPoints - 1].x, y, player.corners[serverPoints - 1].y);
         Vector3 dir = new Vector3(player.dir.x, 0f, player.dir.y);
         // The bike's offset is projected onto the travel direction from the last corner, and
         // negative values are clamped away so the tip never folds back behind the corner. The tip
