@@ -67,7 +67,7 @@ public class OpponentManager : MonoBehaviour
                 if (wantHeight > 1f) BikeColor.SetTranslucent(view.trailMaterial, 0.35f);
                 else BikeColor.SetOpaque(view.trailMaterial);
                 if (view.appliedColor != -1)
-                    BikeColor.Tint(view.trailMaterial, BikeColor.FromInt(view.appliedColor), 4f);
+                    BikeColor.Tint(view.trailMaterial, BikeColor.FromInt(view.appliedColor));
                 view.cornerCount = -1;
             }
 
@@ -77,8 +77,8 @@ public class OpponentManager : MonoBehaviour
                 Color c = BikeColor.FromInt(p.color);
                 // A dead bike's renderer is hidden, so only the trail is tinted. The bike receives
                 // the colour again when it revives.
-                if (!view.isDead) BikeColor.Tint(view.bikeMaterial, c, 4f);
-                BikeColor.Tint(view.trailMaterial, c, 4f);
+                if (!view.isDead) BikeColor.Tint(view.bikeMaterial, c);
+                BikeColor.Tint(view.trailMaterial, c);
             }
 
             if (!p.alive && !view.isDead)
@@ -93,7 +93,7 @@ public class OpponentManager : MonoBehaviour
                 view.isDead = false;
                 view.renderer.enabled = true;
                 if (view.appliedColor != -1)
-                    BikeColor.Tint(view.bikeMaterial, BikeColor.FromInt(view.appliedColor), 4f);
+                    BikeColor.Tint(view.bikeMaterial, BikeColor.FromInt(view.appliedColor));
             }
 
             if (!p.alive)

@@ -111,8 +111,8 @@ public class PlayerMovement : MonoBehaviour
             appliedColor = p.color;
             aliveColor = BikeColor.FromInt(p.color);
             // Never tint a wrecked bike — it must stay invisible until it is back.
-            if (isAlive) BikeColor.Tint(bikeMaterial, aliveColor, 4f);
-            BikeColor.Tint(trailMaterial, aliveColor, 4f);
+            if (isAlive) BikeColor.Tint(bikeMaterial, aliveColor);
+            BikeColor.Tint(trailMaterial, aliveColor);
             return;
         }
     }
@@ -454,7 +454,7 @@ public class PlayerMovement : MonoBehaviour
         isAlive = true;
         LocalAlive = true;
         cachedRenderer.enabled = true;
-        BikeColor.Tint(bikeMaterial, aliveColor, 4f);
+        BikeColor.Tint(bikeMaterial, aliveColor);
         if (gameOverText != null) gameOverText.SetActive(false);
         transform.position = new Vector3(self.pos.x, 0.5f, self.pos.y);
         transform.rotation = Quaternion.Euler(0, Mathf.Atan2(self.dir.x, self.dir.y) * Mathf.Rad2Deg, 0);
@@ -500,7 +500,7 @@ public class PlayerMovement : MonoBehaviour
         spawnedTrails.Clear();
 
         cachedRenderer.enabled = true;
-        BikeColor.Tint(bikeMaterial, aliveColor, 4f);
+        BikeColor.Tint(bikeMaterial, aliveColor);
         if (gameOverText != null) gameOverText.SetActive(false);
     }
 
