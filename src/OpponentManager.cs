@@ -197,8 +197,8 @@ public class OpponentManager : MonoBehaviour
         // is then kept within ±150 on X and Z.
         float progress = Mathf.Max(0f, Vector3.Dot(view.bike.transform.position - lastCorner, dir));
         Vector3 tip = lastCorner + dir * progress;
-        tip.x = Mathf.Clamp(tip.x, -150f, 150f);
-        tip.z = Mathf.Clamp(tip.z, -150f, 150f);
+        tip.x = Mathf.Clamp(tip.x, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
+        tip.z = Mathf.Clamp(tip.z, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
 
         view.trail.SetPosition(serverPoints, tip);
     }

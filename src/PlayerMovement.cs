@@ -333,8 +333,8 @@ public class PlayerMovement : MonoBehaviour
 
         Vector3 currentGlowPos = lastTurnPos + dir * travel;
         // Keeps the tip inside the ±150 arena even if the bike overshoots.
-        currentGlowPos.x = Mathf.Clamp(currentGlowPos.x, -150f, 150f);
-        currentGlowPos.z = Mathf.Clamp(currentGlowPos.z, -150f, 150f);
+        currentGlowPos.x = Mathf.Clamp(currentGlowPos.x, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
+        currentGlowPos.z = Mathf.Clamp(currentGlowPos.z, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
 
         // Length is recomputed from the clamped tip so the trail stops at the boundary.
         travel = Mathf.Max(0f, Vector3.Dot(currentGlowPos - lastTurnPos, dir));
@@ -393,8 +393,8 @@ public class PlayerMovement : MonoBehaviour
         if (len <= 0f) return;
 
         Vector3 tipPos = lastTurnPos + dir * len;
-        tipPos.x = Mathf.Clamp(tipPos.x, -150f, 150f);
-        tipPos.z = Mathf.Clamp(tipPos.z, -150f, 150f);
+        tipPos.x = Mathf.Clamp(tipPos.x, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
+        tipPos.z = Mathf.Clamp(tipPos.z, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
         len = Mathf.Max(0f, Vector3.Dot(tipPos - lastTurnPos, dir));
         currentTrail.transform.position = lastTurnPos + dir * (len / 2f);
         currentTrail.transform.localScale = new Vector3(0.1f, trailHeight, len);
