@@ -71,7 +71,7 @@ public static class CrashBurst
         emission.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
         // Everything comes from one burst of 90 at time zero. maxParticles of 120 leaves headroom
         // so the burst is never cut short.
-        emission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(0f, (short)90) });
+        emission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(0f, 90) });
 
         ParticleSystem.ShapeModule shape = ps.shape;
         shape.shapeType = ParticleSystemShapeType.Sphere;
