@@ -31,8 +31,8 @@ public class GridTextureGenerator : MonoBehaviour
             int rowOffset = y * textureSize;
             for (int x = 0; x < textureSize; x++)
             {
-                bool isVerticalLine = isHorizontalLine || x < lineWidth || x >= textureSize - lineWidth;
-                pixels[rowOffset + x] = isVerticalLine ? linePixel : bgPixel;
+                bool isLinePixel = isHorizontalLine || x < lineWidth || x >= textureSize - lineWidth;
+                pixels[rowOffset + x] = isLinePixel ? linePixel : bgPixel;
             }
         }
 

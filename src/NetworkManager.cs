@@ -332,17 +332,17 @@ public class NetworkManager : MonoBehaviour
             if (pong.timestamp > 0)
             {
                 // Elapsed time since the timestamp that SendPing echoed back, so this is a full
-                // round trip in seconds despite the name. Samples below 0 or at 2 s and above are
+                // round trip, in seconds. Samples below 0 or at 2 s and above are
                 // discarded as clock or queue anomalies.
-                float oneWayMs = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - pong.timestamp) / 1000f;
-                if (oneWayMs >= 0f && oneWayMs < 2f)
+                float roundTripSeconds = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - pong.timestamp) / 1000f;
+                if (roundTripSeconds >= 0f && roundTripSeconds < 2f)
                 {
                     // Half the round trip plus roughly one 60 fps frame. Example: 80 ms round trip
                     // gives 0.04 + 0.017 = 0.057 s, and each sample moves the estimate 30% toward
                     // it.
-                    float serverToClient = oneWayMs / 2f + 0.017f;
+                    float serverToClient = roundTripSeconds / 2f + 0.017f;
                     EstimatedDelaySeconds = Mathf.Lerp(EstimatedDelaySeconds, serverToClient, 0.3f);
-                    PingMs = Mathf.RoundToInt(oneWayMs * 1000f);
+                    PingMs = Mathf.RoundToInt(roundTripSeconds * 1000f);
                     // A report is sent only when the value changes by more than 5 ms, which keeps
                     // the server from receiving a message on every pong.
                     if (Mathf.Abs(PingMs - lastReportedPing) > 5)
@@ -459,7 +459,7 @@ public class NetworkManager : MonoBehaviour
         // x/y, using invariant culture so the decimal separator is always "." and values are
         // rounded to 3 decimals.
         string action = isLeft ? "turnRight" : "turnLeft";
-        string floatStr = string.Format(CultureInfo.InvariantCulture,
+        string turnJson = string.Format(CultureInfo.InvariantCulture,
                                         "{{\"action\":\"{0}\"," +
                                         "\"pos\":{{" +
                                         "\"x\":{1:0.###}," +
@@ -468,7 +468,7 @@ public class NetworkManager : MonoBehaviour
                                         currentPos.x,
                                         currentPos.z);
 
-        SendWebSocketMessage(floatStr);
+        SendWebSocketMessage(turnJson);
     }
 
     private async void OnApplicationQuit()

@@ -331,13 +331,13 @@ public class PlayerMovement : MonoBehaviour
         Vector3 dir = currentTrail.transform.forward;
         float travel = Mathf.Max(0f, Vector3.Dot(transform.position - lastTurnPos, dir));
 
-        Vector3 currentGlowPos = lastTurnPos + dir * travel;
+        Vector3 tipPos = lastTurnPos + dir * travel;
         // Keeps the tip inside the ±150 arena even if the bike overshoots.
-        currentGlowPos.x = Mathf.Clamp(currentGlowPos.x, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
-        currentGlowPos.z = Mathf.Clamp(currentGlowPos.z, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
+        tipPos.x = Mathf.Clamp(tipPos.x, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
+        tipPos.z = Mathf.Clamp(tipPos.z, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
 
         // Length is recomputed from the clamped tip so the trail stops at the boundary.
-        travel = Mathf.Max(0f, Vector3.Dot(currentGlowPos - lastTurnPos, dir));
+        travel = Mathf.Max(0f, Vector3.Dot(tipPos - lastTurnPos, dir));
         // The prefab is centered, so its center sits half the length past the corner.
         currentTrail.transform.position = lastTurnPos + dir * (travel / 2f);
         currentTrail.transform.localScale = new Vector3(0.1f, trailHeight, travel);
@@ -529,9 +529,9 @@ public class PlayerMovement : MonoBehaviour
 
         // Only contact ahead of the nose counts: cast a short ray along our heading
         // against the collider and record where it hits.
-        Ray hit = new Ray(transform.position - transform.forward * 0.1f, transform.forward);
+        Ray ray = new Ray(transform.position - transform.forward * 0.1f, transform.forward);
         // Side swipes along a wall miss this ray and are not crashes.
-        if (!other.Raycast(hit, out RaycastHit rayHit, 1.5f)) return;
+        if (!other.Raycast(ray, out RaycastHit rayHit, 1.5f)) return;
         impactPoint = rayHit.point;
         hasImpactPoint = true;
         CrashLocally(serverConfirmed: false);
